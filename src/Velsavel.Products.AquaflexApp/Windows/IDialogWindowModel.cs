@@ -1,0 +1,8 @@
+namespace Velsavel.Products.AquaflexApp.Windows
+{
+    public interface IDialogWindowModel
+    {
+        bool OnSave();
+        bool OnCancel();
+    }
+}

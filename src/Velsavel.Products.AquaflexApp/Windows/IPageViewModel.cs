@@ -1,0 +1,8 @@
+namespace Velsavel.Products.AquaflexApp.Windows
+{
+    public interface IPageViewModel
+    {
+        string Name { get; }
+        bool IsActivePage { get; set; }
+    }
+}

@@ -1,0 +1,15 @@
+using System.Windows.Controls;
+
+namespace Velsavel.Products.AquaflexApp.Windows.ConnectSensorWizard
+{
+    /// <summary>
+    /// Interaction logic for ConnectLoggerSI177.xaml
+    /// </summary>
+    public partial class ConnectLoggerSI77 : UserControl
+    {
+        public ConnectLoggerSI77()
+        {
+            InitializeComponent();
+        }
+    }
+}
