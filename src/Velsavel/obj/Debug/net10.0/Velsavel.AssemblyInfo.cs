@@ -13,7 +13,7 @@ using System.Reflection;
 [assembly: System.Reflection.AssemblyCompanyAttribute("Velsavel")]
 [assembly: System.Reflection.AssemblyConfigurationAttribute("Debug")]
 [assembly: System.Reflection.AssemblyFileVersionAttribute("1.0.0.0")]
-[assembly: System.Reflection.AssemblyInformationalVersionAttribute("1.0.0+d1b9024329c91c8ec6a432cc346e4f97f6263ac0")]
+[assembly: System.Reflection.AssemblyInformationalVersionAttribute("1.0.0+f01e349faa0a89ef2b8e071ed99d06d1a6e9397e")]
 [assembly: System.Reflection.AssemblyProductAttribute("Velsavel")]
 [assembly: System.Reflection.AssemblyTitleAttribute("Velsavel")]
 [assembly: System.Reflection.AssemblyVersionAttribute("1.0.0.0")]
