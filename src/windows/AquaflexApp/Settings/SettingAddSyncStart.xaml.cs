@@ -51,7 +51,7 @@ namespace Velsavel.Products.AquaflexApp.Windows
         public double ProgressPercent { get; private set; }
 
         public string[] SerialPortNames { get; private set; }
-        public string SerialPortName { get; private set; }
+        public string SerialPortName { get; set; }
         public ICommand TestPortCommand { get; set; }
         public static Dictionary<string,int> logIntervals = new Dictionary<string,int>() {
                     {"2h", 7200},
