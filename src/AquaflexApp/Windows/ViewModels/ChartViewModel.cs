@@ -22,9 +22,7 @@ using Velsavel.Data.Types;
 using Velsavel.Products;
 using Velsavel.Products.AquaflexApp;
 using Velsavel.Products.AquaflexApp.Models;
-using Velsavel.Products.AquaflexApp.Values;
 using Velsavel.Products.AquaflexApp.Windows;
-using Velsavel.Products.Loader;
 namespace Velsavel.Products.AquaflexApp.Windows
 {
     public class ChartViewModel : PageViewModel
@@ -375,6 +373,9 @@ namespace Velsavel.Products.AquaflexApp.Windows
                             {
                                 NoteText = annoation.Content,
                                 SensorId = annoation.SensorId,
+                                DataIndex = annoation.DataIndex,
+                                Timestamp = annoation.Timestamp,
+                                YPosition = annoation.YPosition,
                                 Id = annoation.Id
                             };
                             if (ApplicationView.ShowDialogWindow(vm, "Edit note", 300, 300) == true)
@@ -394,6 +395,9 @@ namespace Velsavel.Products.AquaflexApp.Windows
                             {
                                 NoteText = annoation.Content,
                                 SensorId = annoation.SensorId,
+                                DataIndex = annoation.DataIndex,
+                                Timestamp = annoation.Timestamp,
+                                YPosition = annoation.YPosition,
                                 Id = annoation.Id
                             };
                             DeleteNoteFromChartProfile(ActiveChartProfile, vm);

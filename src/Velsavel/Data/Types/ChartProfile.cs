@@ -84,12 +84,15 @@ namespace Velsavel.Data.Types
         public string Colour { get; set; }
     }
 
-    /// <summary>A chart's view settings: the x-axis range and where it was imported from.</summary>
+    /// <summary>A chart's view settings: the x-axis range, the y axes the user zoomed and where it was imported from.</summary>
     public class ChartPreferences
     {
         public string ImportId { get; set; }
         public DateTime? FromUtc { get; set; }
         public DateTime? ToUtc { get; set; }
+
+        /// <summary>The zoomed y axes: axis key to its shown [minimum, maximum].</summary>
+        public Dictionary<string, double[]> Axes { get; set; }
     }
 
     /// <summary>A note on a sensor's trace at a time (UTC unix seconds) and height.</summary>
