@@ -51,7 +51,7 @@ namespace Velsavel.Data.Database
         }
 
         /// <summary>
-        /// Creates the schema on a new file, or, when upgrade is set, brings a file at an older version up to date between UpgradeStarting and UpgradeComplete.
+        /// Creates the schema on a new file, or, when upgrade is set, brings a file at an older version (or one missing a table or column) up to date between UpgradeStarting and UpgradeComplete.
         /// </summary>
         public Task CheckDatabaseAsync(bool upgrade)
         {
@@ -61,7 +61,8 @@ namespace Velsavel.Data.Database
                 {
                     var version = connection.GetLatestDatabaseVersionEntry();
                     var isNew = !connection.HasTable("SensorProfile");
-                    if (ReadOnly || !CreateTables || (version != null && version.VersionNumber >= CurrentVersion))
+                    var isCurrent = version != null && version.VersionNumber >= CurrentVersion;
+                    if (ReadOnly || !CreateTables || (isCurrent && !connection.HasMissingColumns(Tables)))
                         return;
 
                     if (!isNew && !upgrade)
@@ -74,7 +75,8 @@ namespace Velsavel.Data.Database
                     }
 
                     connection.CreateTables(Tables, DropTables);
-                    connection.Save(new DatabaseInformation { VersionNumber = CurrentVersion, Created = DateTime.UtcNow });
+                    if (!isCurrent)
+                        connection.Save(new DatabaseInformation { VersionNumber = CurrentVersion, Created = DateTime.UtcNow });
 
                     if (!isNew)
                         UpgradeComplete?.Invoke(this, EventArgs.Empty);

@@ -158,6 +158,19 @@ namespace Velsavel.Data.Database
             return Db.GetTableInfo(name).Count > 0;
         }
 
+        /// <summary>Whether a table of the types, or a column of one, is missing from the file.</summary>
+        public bool HasMissingColumns(IEnumerable<Type> types)
+        {
+            foreach (var type in types)
+            {
+                var mapping = Db.GetMapping(type);
+                var columns = Db.GetTableInfo(mapping.TableName).Select(c => c.Name).ToList();
+                if (mapping.Columns.Any(c => !columns.Contains(c.Name, StringComparer.OrdinalIgnoreCase)))
+                    return true;
+            }
+            return false;
+        }
+
         public void CreateTables(IEnumerable<Type> types, bool dropFirst)
         {
             Db.RunInTransaction(() =>

@@ -11,6 +11,7 @@ namespace Velsavel.Data.Types
     public class SensorProfile : INotifyPropertyChanged
     {
         string _name;
+        DateTime? _latestDataTimeStamp;
 
         public event PropertyChangedEventHandler PropertyChanged;
 
@@ -37,7 +38,12 @@ namespace Velsavel.Data.Types
 
         public string DataType { get; set; }
         public string DataTypeTag { get; set; }
-        public DateTime? LatestDataTimeStamp { get; set; }
+        /// <summary>The newest reading's time, in UTC (kept as UTC when read back from the file, which stores no kind).</summary>
+        public DateTime? LatestDataTimeStamp
+        {
+            get { return _latestDataTimeStamp; }
+            set { _latestDataTimeStamp = value.HasValue ? DateTime.SpecifyKind(value.Value, DateTimeKind.Utc) : value; }
+        }
 
         public string Preferences { get; set; }
         public DateTime? PreferencesModified { get; set; }
