@@ -232,6 +232,7 @@ namespace AquaflexApp.Tests
                 settings.DatabasePath = Path.Combine(folder, "other.db3");
                 settings.SerialPort = "COM7";
                 settings.WindowSizeW = 1024.5;
+                settings.WindowPositionX = double.NaN;
                 settings.WindowState = "Maximized";
                 settings.ExportOptionIncludeSensorUIDHeadings = false;
                 settings.ExportOptionIncludeSensorUIDRow = true;
@@ -242,6 +243,7 @@ namespace AquaflexApp.Tests
                 Assert.Equal(settings.DatabasePath, loaded.DatabasePath);
                 Assert.Equal("COM7", loaded.SerialPort);
                 Assert.Equal(1024.5, loaded.WindowSizeW);
+                Assert.True(double.IsNaN(loaded.WindowPositionX));
                 Assert.Equal("Maximized", loaded.WindowState);
                 Assert.False(loaded.ExportOptionIncludeSensorUIDHeadings);
                 Assert.True(loaded.ExportOptionIncludeSensorUIDRow);

@@ -2,6 +2,7 @@ using System;
 using System.IO;
 using System.Reflection;
 using System.Text.Json;
+using System.Text.Json.Serialization;
 
 namespace Velsavel.Products.AquaflexApp
 {
@@ -10,7 +11,8 @@ namespace Velsavel.Products.AquaflexApp
     /// </summary>
     public abstract class AppSettings
     {
-        static readonly JsonSerializerOptions JsonOptions = new JsonSerializerOptions { WriteIndented = true };
+        // A window not yet shown has NaN for its position (ApplicationView stores it): kept as "NaN".
+        static readonly JsonSerializerOptions JsonOptions = new JsonSerializerOptions { WriteIndented = true, NumberHandling = JsonNumberHandling.AllowNamedFloatingPointLiterals };
 
         public void SaveSettingsToStream(Stream stream)
         {
