@@ -4,7 +4,6 @@ using System.Linq;
 using System.Windows.Controls;
 using System.Windows;
 using Microsoft.Win32;
-using Velsavel.Windows.Directories;
 using Velsavel.Windows;
 using Velsavel.Data.Formatting;
 using System.Threading.Tasks;
@@ -19,7 +18,6 @@ using System.Windows.Input;
 using System.IO;
 using System.Collections.ObjectModel;
 using Velsavel.Data.Sync;
-using Velsavel.Data.SQLiteNet;
 
 
 namespace Velsavel.Products.AquaflexApp.Windows.ImportWizard
@@ -1136,7 +1134,7 @@ namespace Velsavel.Products.AquaflexApp.Windows.ImportWizard
                 Id = profile.Id;
                 Name = profile.Name;
                 DataType = profile.DataType;
-                DataTypeTag = profile.DataType;
+                DataTypeTag = profile.DataTypeTag;
                 Uid = profile.Uid;
                 Preferences = profile.Preferences;
                 LatestDataTimeStamp = profile.LatestDataTimeStamp;
