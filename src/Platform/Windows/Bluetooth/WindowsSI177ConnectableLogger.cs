@@ -334,7 +334,7 @@ namespace Velsavel.Products.AquaflexApp.Windows.Bluetooth
         {
             get
             {
-                return (System.Environment.OSVersion.Version.Major >= 6) && (System.Environment.OSVersion.Version.Minor >= 2) && (_watcher != null);
+                return (System.Environment.OSVersion.Version >= new Version(6, 2)) && (_watcher != null);
             }
         }
 
