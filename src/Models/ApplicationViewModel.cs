@@ -141,6 +141,7 @@ namespace Velsavel.Products.AquaflexApp.Windows
 
 			CurrentPageViewModel = PageViewModels[0];
 
+			settingsViewModel.Refresh();
 			AppTimerTask(timerIntervalMs, timerCancellationTokenSource.Token);
 
 			Task.Delay(3000)

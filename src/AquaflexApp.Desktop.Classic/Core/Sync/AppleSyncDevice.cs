@@ -2,7 +2,6 @@ using Velsavel.Data;
 using Velsavel.Data.Database;
 using Velsavel.Data.Sync;
 using Velsavel.Data.Types;
-using Velsavel.Data.Validation;
 using Velsavel.Windows;
 using Velsavel.Windows.iOS;
 using Velsavel.Windows.PortableDevice;

@@ -193,7 +193,7 @@ namespace Velsavel.Products.AquaflexApp.Windows.Sync
 
 								// Convert
 								var data = dataCollection [profile].FirstOrDefault () as AnalogData;
-								var value = regs [reg.Number - 1];
+								var value = regs [reg.Number];
 								data.Value = (double)value;
 
 								break;

@@ -122,10 +122,11 @@ namespace Velsavel.Products.AquaflexApp.Windows.Sync
 					// Download the latest data from the sensor
 					var dataCollection = DownloadDataFromConnector (connector, localLast);
 
-					var profiles = dataCollection.Keys.Where(q=>q.Uid == profile.Uid);
+					var profiles = dataCollection.Keys.Where(q=>q.Uid == connector.ProductSerial);
 					
 					if(profiles.Count() > 0)
 					{
+						profile = profile ?? profiles.First();
 						profile.LatestDataTimeStamp = profiles.First().LatestDataTimeStamp;
 					}
 						
