@@ -89,6 +89,8 @@ namespace AquaflexApp.Tests
             model.SetUnitConverters(converters);
             model.Title = profile.Name;
             model.Profile = profile;
+            if (model.Preferences != null)
+                model.SetXAxisRange(model.Preferences.FromUtc, model.Preferences.ToUtc);
             using (var con = VelsavelApp.Current.OpenDbConnection())
             {
                 var sensors = con.Select<SensorProfile>();
@@ -195,9 +197,11 @@ namespace AquaflexApp.Tests
         }
 
         [Fact]
-        public void ChartModel_WithoutRange_EndsAWeekLongAxisAtTheNewestReading()
+        public void ChartModel_WithoutStoredRange_EndsAWeekLongAxisAtTheNewestReading()
         {
-            var model = LoadChart(StoreChart("Rain only", (rain, 0)), new ValueUnitConverters());
+            var profile = StoreChart("Rain only", (rain, 0));
+            profile.SetPreferences(new ChartPreferences());
+            var model = LoadChart(profile, new ValueUnitConverters());
 
             Assert.Equal(T0.AddHours(3), model.ToUtc);
             Assert.Equal(T0.AddHours(3).AddDays(-7), model.FromUtc);

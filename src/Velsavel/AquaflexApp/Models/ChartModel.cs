@@ -143,10 +143,23 @@ namespace Velsavel.Products.AquaflexApp.Models
 
         /// <summary>
         /// Shows fromUtc to toUtc on the time axis. Null, null ends it at the newest reading keeping its span (a week when it has none);
-        /// one null is the other's end keeping the span.
+        /// one null is the other's end keeping the span. Null, null before the chart has readings leaves the axis unset, so adding sensors puts it on the newest.
         /// </summary>
         public void SetXAxisRange(DateTime? fromUtc, DateTime? toUtc)
         {
+            if (fromUtc == null && toUtc == null && GetLatestDataTime() == null)
+            {
+                this.fromUtc = null;
+                this.toUtc = null;
+                lock (SyncRoot)
+                {
+                    settingRange = true;
+                    xAxis.Reset();
+                    settingRange = false;
+                }
+                return;
+            }
+
             if (fromUtc == null || toUtc == null)
             {
                 var span = this.fromUtc != null && this.toUtc != null && this.toUtc > this.fromUtc ? this.toUtc.Value - this.fromUtc.Value : DefaultSpan;
