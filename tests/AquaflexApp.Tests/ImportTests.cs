@@ -1,5 +1,6 @@
 using System;
 using System.Collections.Generic;
+using System.Globalization;
 using System.IO;
 using System.Linq;
 using System.Threading;
@@ -8,12 +9,16 @@ using Velsavel.Data;
 using Velsavel.Data.Database;
 using Velsavel.Data.Formatting;
 using Velsavel.Data.Types;
+using Velsavel.Products.AquaflexApp;
+using Velsavel.Products.AquaflexApp.Models;
 using Velsavel.Windows.Aquaflex;
 using Velsavel.Windows.Aquaflex.Tables;
 using Xunit;
 
 namespace AquaflexApp.Tests
 {
+    // The CSV export reads the chart's readings through VelsavelApp.Current, which the tests of that collection share.
+    [Collection("VelsavelApp")]
     public class ImportTests : IDisposable
     {
         readonly string folder;
@@ -29,11 +34,121 @@ namespace AquaflexApp.Tests
             Directory.Delete(folder, true);
         }
 
-        IDbManager NewStore(string name)
+        AquacomDatabase NewStore(string name)
         {
-            var manager = new SQLiteNetDbManager(Path.Combine(folder, name));
-            new AquacomDatabase(manager, false, false, true, false).CheckDatabaseAsync(false).Wait();
-            return manager;
+            var database = new AquacomDatabase(new SQLiteNetDbManager(Path.Combine(folder, name)), false, false, true, false);
+            database.CheckDatabaseAsync(false).Wait();
+            return database;
+        }
+
+        // A chart of an Aquaflex sensor's moisture and temperature and a manual rain gauge, over a database of their readings,
+        // in inches and °F, as ChartViewModel builds it.
+        ChartModel MakeChart(DateTime day)
+        {
+            VelsavelApp.Init(Path.Combine(folder, "app"), NewStore("source.db3"));
+            var aquaflex = new SensorProfile { Uid = "A1B2C3", Name = "Paddock \"3\"", DataType = typeof(AquaflexData).FullName, Created = DateTime.UtcNow };
+            var rain = new SensorProfile { Uid = "9F0E", Name = "Rain", DataType = typeof(DepthData).FullName, DataTypeTag = "raingaugemanual", Created = DateTime.UtcNow };
+            using (var db = VelsavelApp.Current.OpenDbConnection())
+            {
+                db.Save(aquaflex);
+                db.Save(rain);
+                db.InsertSensorData(aquaflex, new ISensorData[]
+                {
+                    new AquaflexData { DataDateTime = day.AddHours(6), Moisture = 31.5, Temperature = 12.25 },
+                    new AquaflexData { DataDateTime = day.AddHours(7), Moisture = 32.75, Temperature = 13 },
+                });
+                db.InsertSensorData(rain, new ISensorData[]
+                {
+                    new DepthData { DataDateTime = day.AddHours(7), Value = 0.0125 },
+                    new DepthData { DataDateTime = day.AddHours(9), Value = 0.002 },
+                });
+            }
+
+            var model = new ChartModel { Title = "Farm" };
+            model.SetUnitConverters(new ValueUnitConverters { RainfallUnit = ValueUnitConverters.Inches, TemperatureUnit = ValueUnitConverters.Fahrenheit });
+            model.AddSensors(new[]
+            {
+                new SensorChartTrace(new ChartProfileTrace { Id = aquaflex.Id, Uid = aquaflex.Uid, DataIndex = 0 }, aquaflex),
+                new SensorChartTrace(new ChartProfileTrace { Id = aquaflex.Id, Uid = aquaflex.Uid, DataIndex = 1 }, aquaflex),
+                new SensorChartTrace(new ChartProfileTrace { Id = rain.Id, Uid = rain.Uid, DataIndex = 0 }, rain),
+            });
+            return model;
+        }
+
+        string Export(ChartModel model, DateTime day, bool siteRow, bool uidHeadings, bool uidRow)
+        {
+            var path = Path.Combine(folder, "export.csv");
+            using (var stream = new FileStream(path, FileMode.Create, FileAccess.Write))
+            {
+                model.ExportChartToStream(stream, day, day.AddDays(1), CultureInfo.CurrentCulture, siteRow, uidHeadings, uidRow);
+            }
+            return path;
+        }
+
+        // As ImportWizardModel: CSVImport scans the file for its sensors, then reads their readings from the same stream.
+        static (List<SensorProfile> Sensors, SensorDataCollection Data) Import(string path)
+        {
+            using (var stream = new FileStream(path, FileMode.Open))
+            {
+                var csv = new CSVImport(stream, path);
+                return (csv.Sensors, csv.GetSensorsData(stream));
+            }
+        }
+
+        [Fact]
+        public void CsvExportOfAChartImportsBackItsSensorsAndReadings()
+        {
+            var culture = CultureInfo.CurrentCulture;
+            CultureInfo.CurrentCulture = new CultureInfo("de-DE");
+            try
+            {
+                var day = DateTime.Today.AddDays(-2);
+                var model = MakeChart(day);
+
+                foreach (var (siteRow, uidHeadings, uidRow) in new[] { (false, true, false), (true, false, true) })
+                {
+                    var (sensors, data) = Import(Export(model, day, siteRow, uidHeadings, uidRow));
+
+                    Assert.Equal(new[] { "A1B2C3", "9F0E" }, sensors.Select(q => q.Uid));
+                    Assert.Equal(new[] { typeof(AquaflexData).FullName, typeof(DepthData).FullName }, sensors.Select(q => q.DataType));
+                    Assert.Equal(new[] { null, "raingaugemanual" }, sensors.Select(q => q.DataTypeTag));
+                    Assert.Equal(new[] { "Paddock \"3\"", "Rain" }, sensors.Select(q => q.Name));
+
+                    var aquaflex = data.Single(q => q.Key.Uid == "A1B2C3").Value.Cast<AquaflexData>().ToList();
+                    Assert.Equal(new[] { day.AddHours(6), day.AddHours(7) }, aquaflex.Select(q => q.DataDateTime));
+                    Assert.Equal(new[] { 31.5, 32.75 }, aquaflex.Select(q => Math.Round(q.Moisture, 6)));
+                    Assert.Equal(new[] { 12.25, 13.0 }, aquaflex.Select(q => Math.Round(q.Temperature, 6)));
+
+                    var rain = data.Single(q => q.Key.Uid == "9F0E").Value.Cast<DepthData>().ToList();
+                    Assert.Equal(new[] { day.AddHours(7), day.AddHours(9) }, rain.Select(q => q.DataDateTime));
+                    Assert.Equal(new[] { 0.0125, 0.002 }, rain.Select(q => Math.Round(q.Value, 6)));
+                }
+            }
+            finally
+            {
+                CultureInfo.CurrentCulture = culture;
+            }
+        }
+
+        [Fact]
+        public void CsvWithoutUidsHasNoSensorsAndABadNumberNamesItsLine()
+        {
+            var day = DateTime.Today.AddDays(-2);
+            var model = MakeChart(day);
+
+            var (sensors, data) = Import(Export(model, day, true, false, false));
+            Assert.Empty(sensors);
+            Assert.Empty(data);
+
+            var path = Export(model, day, false, true, false);
+            var lines = File.ReadAllLines(path);
+            var cells = lines[2].Split(CultureInfo.CurrentCulture.TextInfo.ListSeparator);
+            cells[3] = "1.2.x";
+            lines[2] = string.Join(CultureInfo.CurrentCulture.TextInfo.ListSeparator, cells);
+            File.WriteAllLines(path, lines);
+
+            var error = Assert.Throws<FormatException>(() => Import(path));
+            Assert.Contains("line 3", error.Message);
         }
 
         // An Aquaflex Data Manager file as its tables stand: locations 1 (Aquaflex), 2 (rain), 3 (Type 0), a graph with both, a note.
@@ -73,7 +188,7 @@ namespace AquaflexApp.Tests
         {
             var day = DateTime.Today.AddDays(-3);
             var path = MakeAqdFile(day);
-            var store = NewStore("local.db3");
+            var store = NewStore("local.db3").DatabaseManager;
 
             using (var conn = new AquaflexDatabaseManager(path).OpenConnection())
             using (var local = store.OpenConnection())
