@@ -27,7 +27,7 @@ namespace Velsavel.Windows.Aquaflex
     /// <summary>
     /// A connection whose Select reads row by row and stops with OperationCanceledException when CancelToken is cancelled.
     /// </summary>
-    public class AquaflexDatabaseConnection : SQLiteNetDbConnection
+    class AquaflexDatabaseConnection : SQLiteNetDbConnection
     {
         public AquaflexDatabaseConnection(SQLiteConnection db, string name)
             : base(db, name)
