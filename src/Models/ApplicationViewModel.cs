@@ -7,7 +7,6 @@ using Velsavel.Data.Database;
 using Velsavel.Data.Sync;
 using System.Threading.Tasks;
 using Velsavel.Data;
-using Velsavel.Products.Loader;
 using System.Windows.Media.Imaging;
 using System.Threading;
 using System.Collections.Concurrent;

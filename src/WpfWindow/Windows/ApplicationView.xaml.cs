@@ -3,8 +3,6 @@ using Velsavel.Data.Sync;
 using Velsavel.Products.AquaflexApp.Models;
 using Velsavel.Products.AquaflexApp.Windows;
 using Velsavel.Products.AquaflexApp.Windows.Sync;
-using Velsavel.Products.Loader;
-using Velsavel.Xamarin;
 using System;
 using System.Threading.Tasks;
 using System.Windows;

@@ -22,9 +22,7 @@ using Velsavel.Data.Types;
 using Velsavel.Products;
 using Velsavel.Products.AquaflexApp;
 using Velsavel.Products.AquaflexApp.Models;
-using Velsavel.Products.AquaflexApp.Values;
 using Velsavel.Products.AquaflexApp.Windows;
-using Velsavel.Products.Loader;
 namespace Velsavel.Products.AquaflexApp.Windows
 {
     public class ChartViewModel : PageViewModel
@@ -353,6 +351,7 @@ namespace Velsavel.Products.AquaflexApp.Windows
                 if(activeChartModel != null)
                 {
                     DateTime? timestamp = activeChartModel.GetLatestDataTime();
+                    if (timestamp != null) vm.Timestamp = VelsavelDataDateTimeConverter.ToSensorDataTimestampUtc(timestamp.Value);
                 }
                 
                 if (ApplicationView.ShowDialogWindow(vm, L10n.Localize("Chart_Note", null), 300, 300) == true)
@@ -360,6 +359,7 @@ namespace Velsavel.Products.AquaflexApp.Windows
                     SaveNoteToChartProfile(ActiveChartProfile, vm);
                 }
             });
+            MenuItems.Add(noteMenuItem);
         }
 
         private PlotController InitPlotController()
