@@ -375,6 +375,9 @@ namespace Velsavel.Products.AquaflexApp.Windows
                             {
                                 NoteText = annoation.Content,
                                 SensorId = annoation.SensorId,
+                                DataIndex = annoation.DataIndex,
+                                Timestamp = annoation.Timestamp,
+                                YPosition = annoation.YPosition,
                                 Id = annoation.Id
                             };
                             if (ApplicationView.ShowDialogWindow(vm, "Edit note", 300, 300) == true)
@@ -394,6 +397,9 @@ namespace Velsavel.Products.AquaflexApp.Windows
                             {
                                 NoteText = annoation.Content,
                                 SensorId = annoation.SensorId,
+                                DataIndex = annoation.DataIndex,
+                                Timestamp = annoation.Timestamp,
+                                YPosition = annoation.YPosition,
                                 Id = annoation.Id
                             };
                             DeleteNoteFromChartProfile(ActiveChartProfile, vm);
