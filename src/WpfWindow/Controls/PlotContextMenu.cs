@@ -1,4 +1,3 @@
-using System;
 using System.Windows;
 using System.Windows.Controls;
 using System.Windows.Controls.Primitives;
@@ -46,12 +45,26 @@ namespace Velsavel.Products.AquaflexApp.Windows
 				return;
 
 			// the clicked PlotView holds the mouse capture while it hands the click to its controller
-			var menu = new ContextMenu { PlacementTarget = Mouse.Captured as UIElement, Placement = PlacementMode.MousePoint };
+			var target = Mouse.Captured as UIElement;
+			var menu = new ContextMenu { PlacementTarget = target, Placement = PlacementMode.MousePoint };
 			foreach (var item in e.Items)
 			{
 				menu.Items.Add(new MenuItem { Header = item.Title, IsChecked = item.IsChecked, CommandParameter = e.Selection, Command = item });
 			}
-			menu.IsOpen = true;
+
+			// opened when the button is released, as context menus are, so the release does not pick an item
+			if (target != null && Mouse.RightButton == MouseButtonState.Pressed)
+			{
+				MouseButtonEventHandler open = null;
+				open = (s, a) =>
+				{
+					target.PreviewMouseRightButtonUp -= open;
+					menu.IsOpen = true;
+				};
+				target.PreviewMouseRightButtonUp += open;
+			}
+			else
+				menu.IsOpen = true;
 		}
 	}
 }

@@ -594,6 +594,7 @@ namespace Velsavel.Products.AquaflexApp.Windows
                 }
 
                 activeChartModel.AddAnnotation(annotation);
+                activeChartModel.InvalidatePlot(true);
             }
         }
 
