@@ -7,7 +7,6 @@ using Velsavel.Data.Database;
 using Velsavel.Data.Sync;
 using System.Threading.Tasks;
 using Velsavel.Data;
-using Velsavel.Products.Loader;
 using System.Windows.Media.Imaging;
 using System.Threading;
 using System.Collections.Concurrent;
@@ -141,6 +140,7 @@ namespace Velsavel.Products.AquaflexApp.Windows
 
 			CurrentPageViewModel = PageViewModels[0];
 
+			settingsViewModel.Refresh();
 			AppTimerTask(timerIntervalMs, timerCancellationTokenSource.Token);
 
 			Task.Delay(3000)

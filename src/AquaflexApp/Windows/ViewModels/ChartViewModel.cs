@@ -351,6 +351,7 @@ namespace Velsavel.Products.AquaflexApp.Windows
                 if(activeChartModel != null)
                 {
                     DateTime? timestamp = activeChartModel.GetLatestDataTime();
+                    if (timestamp != null) vm.Timestamp = VelsavelDataDateTimeConverter.ToSensorDataTimestampUtc(timestamp.Value);
                 }
                 
                 if (ApplicationView.ShowDialogWindow(vm, L10n.Localize("Chart_Note", null), 300, 300) == true)
@@ -358,6 +359,7 @@ namespace Velsavel.Products.AquaflexApp.Windows
                     SaveNoteToChartProfile(ActiveChartProfile, vm);
                 }
             });
+            MenuItems.Add(noteMenuItem);
         }
 
         private PlotController InitPlotController()
@@ -592,6 +594,7 @@ namespace Velsavel.Products.AquaflexApp.Windows
                 }
 
                 activeChartModel.AddAnnotation(annotation);
+                activeChartModel.InvalidatePlot(true);
             }
         }
 
