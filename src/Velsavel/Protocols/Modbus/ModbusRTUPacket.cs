@@ -107,8 +107,8 @@ namespace Velsavel.Protocols.Modbus
                     return null;
                 }
 
-                // An exception reply (function | 0x80) is address, function, code, CRC; a read reply carries its byte count
-                if (reply.Count == 3 && (reply[1] & 0x80) == 0 && (reply[1] == 0x03 || reply[1] == 0x04))
+                // A read reply carries its byte count; an exception reply (function | 0x80) is address, function, code, CRC
+                if (reply.Count == 3 && (reply[1] == 0x03 || reply[1] == 0x04))
                     expected = 5 + reply[2];
             }
 
