@@ -1,6 +1,6 @@
 // Stands in for OxyPlot.Wpf's PlotView (the OxyPlot WPF renderer, not served): shows its Model as a picture that
 // OxyPlot.SkiaSharp's PngExporter draws at the control's size, redrawn when the model is invalidated, and hands the
-// mouse and keyboard input to its Controller (a PlotController when none is set).
+// mouse input to its Controller (a PlotController when none is set).
 using System;
 using System.IO;
 using System.Windows;
@@ -21,7 +21,6 @@ namespace OxyPlot.Wpf
         readonly IPlotController defaultController = new PlotController();
         TrackerHitResult tracker;
         OxyRect? zoomRectangle;
-        ScreenPoint mouseDownPoint;
         BitmapImage picture;
         bool pictureOutdated = true;
 
@@ -219,12 +218,11 @@ namespace OxyPlot.Wpf
                 return;
             Focus();
             CaptureMouse();
-            mouseDownPoint = Position(e);
             e.Handled = ActualController.HandleMouseDown(this, new OxyMouseDownEventArgs
             {
                 ChangedButton = Button(e.ChangedButton),
                 ClickCount = e.ClickCount,
-                Position = mouseDownPoint,
+                Position = Position(e),
                 ModifierKeys = ModifierKeys()
             });
         }
