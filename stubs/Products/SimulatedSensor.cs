@@ -170,7 +170,7 @@ namespace Velsavel.Products
 
                 var args = new DownloadBlockProgressEventArgs
                 {
-                    PercentComplete = 100.0 * (i + block.Count) / readings.Count,
+                    PercentComplete = Math.Floor(100.0 * (i + block.Count) / readings.Count),
                     BlockSensorDataCollection = new SensorDataCollection { { profile, block } },
                 };
                 if (progress != null)

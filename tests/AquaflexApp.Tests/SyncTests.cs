@@ -111,15 +111,17 @@ namespace AquaflexApp.Tests
         {
             byte[] seen = null;
             var device = new Modbus2300A8IISyncDevice(uid);
-            var answering = Task.Run(() =>
+            // a thread of its own, so the reply is not late for the 500 ms the sync waits
+            var answering = new Thread(() =>
             {
                 seen = pty.Read(8, 3000);
                 var reply = answer(seen);
                 if (reply != null)
                     pty.Write(reply);
             });
+            answering.Start();
             var result = device.StartSync(_db.DatabaseManager, CancellationToken.None).Result;
-            answering.Wait();
+            answering.Join();
             request = seen;
             return result;
         }
@@ -338,9 +340,9 @@ namespace AquaflexApp.Tests
                 Assert.Equal(new[] { 21.0 }, Readings(conn, "I1").Select(q => q.Moisture));
             Assert.Equal("", LoadPrefs<AppleSyncDevice.AppleDevicePreferences>("").SyncResult);
 
-            // unlocked half a second in: a retry (after its 2 s pause) would find the database
+            // unlocked a second in: a retry (after its 2 s pause) would find the database
             var sync = ipad.StartSync(_db.DatabaseManager, CancellationToken.None);
-            Thread.Sleep(500);
+            Thread.Sleep(1000);
             File.Delete(locked);
             var error = Assert.Throws<AggregateException>(() => sync.Wait());
             Assert.Equal("Aquaflex database not found", Assert.IsType<SyncDeviceException>(error.InnerException).Message);

@@ -2,7 +2,8 @@
 // AQUAFLEX_IOS_ROOT (its name the device's name, or Name= in its device.txt), holding a folder per installed app
 // named by its bundle id, with the app's documents in it. A file "locked" in the device folder means the device is
 // locked with a passcode (iOSPasswordException); a file "trust" means it shows the trust dialog (iOSDialogException).
-// Devices present when the first handler subscribes, and folders that appear or go later, raise DeviceAddRemove.
+// Devices present when the first handler subscribes, and folders that appear or go later, raise DeviceAddRemove
+// (the root is looked at every second, the first time a second after that subscription).
 using System;
 using System.Collections.Generic;
 using System.IO;
@@ -64,7 +65,7 @@ namespace Velsavel.Windows.iOS
                     if (_watcher == null)
                     {
                         _present = new Dictionary<string, iOSDevice>();
-                        _watcher = new Timer(Poll, null, 0, 1000);
+                        _watcher = new Timer(Poll, null, 1000, 1000);
                     }
                 }
             }
