@@ -723,6 +723,7 @@ namespace Velsavel.Products.AquaflexApp.Windows
                         if (profile != null)
                             textList.AddRange(db.Select<ChartAnnotation>(q => q.SensorId == profile.Id));
                     }
+                    textList.AddRange(db.Select<ChartAnnotation>(q => q.ChartId == cp.Id && q.SensorId == null));
 
                     //Add Static traces
                     foreach (ChartProfileStaticTrace staticTrace in cp.GetStaticTraces())
