@@ -5,7 +5,6 @@ using System.IO;
 using System.Linq;
 using System.Runtime.InteropServices;
 using System.Threading;
-using System.Threading.Tasks;
 using Velsavel.Data;
 using Velsavel.Data.Database;
 using Velsavel.Data.Sync;
