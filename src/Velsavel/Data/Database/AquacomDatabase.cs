@@ -36,18 +36,17 @@ namespace Velsavel.Data.Database
         public event EventHandler UpgradeStarting;
         public event EventHandler UpgradeComplete;
 
-        public bool ReadOnly { get; private set; }
-        public bool DropTables { get; private set; }
-        public bool CreateTables { get; private set; }
-        public bool LogQueries { get; private set; }
+        readonly bool _readOnly;
+        readonly bool _dropTables;
+        readonly bool _createTables;
 
+        /// <summary>logQueries is taken as the caller passes it; the store writes no query log.</summary>
         public AquacomDatabase(IDbManager databaseManager, bool readOnly, bool dropTables, bool createTables, bool logQueries)
             : base(databaseManager)
         {
-            ReadOnly = readOnly;
-            DropTables = dropTables;
-            CreateTables = createTables;
-            LogQueries = logQueries;
+            _readOnly = readOnly;
+            _dropTables = dropTables;
+            _createTables = createTables;
         }
 
         /// <summary>
@@ -62,7 +61,7 @@ namespace Velsavel.Data.Database
                     var version = connection.GetLatestDatabaseVersionEntry();
                     var isNew = !connection.HasTable("SensorProfile");
                     var isCurrent = version != null && version.VersionNumber >= CurrentVersion;
-                    if (ReadOnly || !CreateTables || (isCurrent && !connection.HasMissingColumns(Tables)))
+                    if (_readOnly || !_createTables || (isCurrent && !connection.HasMissingColumns(Tables)))
                         return;
 
                     if (!isNew && !upgrade)
@@ -74,7 +73,7 @@ namespace Velsavel.Data.Database
                         UpgradeStarting?.Invoke(this, EventArgs.Empty);
                     }
 
-                    connection.CreateTables(Tables, DropTables);
+                    connection.CreateTables(Tables, _dropTables);
                     if (!isCurrent)
                         connection.Save(new DatabaseInformation { VersionNumber = CurrentVersion, Created = DateTime.UtcNow });
 
