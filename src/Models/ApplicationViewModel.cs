@@ -63,6 +63,7 @@ namespace Velsavel.Products.AquaflexApp.Windows
 			//// Add available pages.
 			PageViewModels.Add(chartViewModel = new ChartViewModel());
 			PageViewModels.Add(settingsViewModel = new SettingsViewModel());
+			settingsViewModel.UnitsChanged += (s, e) => RefreshChart();
 
             timerCancellationTokenSource = new CancellationTokenSource();
             syncCancellationTokenSource = new CancellationTokenSource();

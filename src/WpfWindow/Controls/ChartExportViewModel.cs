@@ -18,7 +18,10 @@ namespace Velsavel.Products.AquaflexApp.Windows
 
         public DateTime From { get; set; }
 
-        public DateTime To { get; set; }
+        DateTime to;
+
+        /// <summary>A day picked in the dialog (its midnight) means to the end of that day; the default is the chart's To.</summary>
+        public DateTime To { get { return to; } set { to = value.TimeOfDay == TimeSpan.Zero ? value.AddDays(1).AddSeconds(-1) : value; } }
 
         public bool ExportOptionIncludeSiteDetailsRow { get; set; }
 
@@ -34,7 +37,7 @@ namespace Velsavel.Products.AquaflexApp.Windows
         {
             chartModel = model;
             From = chartModel.From;
-            To = chartModel.To;
+            to = chartModel.To;
 
             Min = new DateTime(2000, 01, 01);
             Max = DateTime.Now;

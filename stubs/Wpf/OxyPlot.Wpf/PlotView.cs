@@ -97,7 +97,8 @@ namespace OxyPlot.Wpf
 
             if (pictureOutdated || picture == null)
             {
-                picture = RenderToBitmap(model, (int)ActualWidth, (int)ActualHeight, VisualTreeHelper.GetDpi(this).PixelsPerInchX);
+                var dpi = VisualTreeHelper.GetDpi(this);
+                picture = RenderToBitmap(model, (int)(ActualWidth * dpi.DpiScaleX), (int)(ActualHeight * dpi.DpiScaleY), dpi.PixelsPerInchX);
                 pictureOutdated = false;
             }
             drawingContext.DrawImage(picture, size);
@@ -118,7 +119,7 @@ namespace OxyPlot.Wpf
             }
         }
 
-        /// <summary>The model drawn by OxyPlot.SkiaSharp's PngExporter at the given size (in device-independent units).</summary>
+        /// <summary>The model drawn by OxyPlot.SkiaSharp's PngExporter at the given size in pixels, laid out in 1/96 inch units at that dpi.</summary>
         internal static BitmapImage RenderToBitmap(IPlotModel model, int width, int height, double dpi)
         {
             using (var stream = new MemoryStream())

@@ -23,9 +23,11 @@ namespace OxyPlot.Wpf
             var visual = new DrawingVisual();
             using (var context = visual.RenderOpen())
             {
-                context.DrawImage(PlotView.RenderToBitmap(model, (int)width, (int)height, 300), new Rect(0, 0, width, height));
+                context.DrawImage(PlotView.RenderToBitmap(model, (int)(width * 300 / 96), (int)(height * 300 / 96), 300), new Rect(0, 0, width, height));
             }
             dialog.PrintVisual(visual, (model as PlotModel)?.Title ?? "Chart");
+            // The model was laid out at the page's size: the view lays it out again at its own, where the mouse hits.
+            (model as PlotModel)?.PlotView?.InvalidatePlot(false);
         }
     }
 }

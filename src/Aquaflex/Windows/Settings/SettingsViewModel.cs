@@ -187,6 +187,7 @@ namespace Velsavel.Products.AquaflexApp.Windows
 				VelsavelApp.UnitConverters.RainfallUnit = value;
 				OnPropertyChanged("RainfallUnit");
 				OnSettingChanged();
+				UnitsChanged?.Invoke(this, EventArgs.Empty);
 			}
 		}
 
@@ -201,6 +202,7 @@ namespace Velsavel.Products.AquaflexApp.Windows
 				VelsavelApp.UnitConverters.TemperatureUnit = value;
 				OnPropertyChanged("TemperatureUnit");
 				OnSettingChanged();
+				UnitsChanged?.Invoke(this, EventArgs.Empty);
 			}
 		}
 

@@ -260,7 +260,7 @@ namespace Velsavel.Products.AquaflexApp.Windows
                 if (changedList.Count > 0)
                     SetViewChartProfile(changedList.FirstOrDefault());
             }
-            else if (sensorProfiles != null)
+            else if (sensorProfiles != null && sensorProfiles.Any())
             {
                 var activeSeries = ActiveChartModel.SensorSeries.Where(q =>
                 {
@@ -352,6 +352,7 @@ namespace Velsavel.Products.AquaflexApp.Windows
                 {
                     DateTime? timestamp = activeChartModel.GetLatestDataTime();
                     if (timestamp != null) vm.Timestamp = VelsavelDataDateTimeConverter.ToSensorDataTimestampUtc(timestamp.Value);
+                    if (activeChartModel.DefaultYAxis != null) vm.YPosition = (activeChartModel.DefaultYAxis.ActualMinimum + activeChartModel.DefaultYAxis.ActualMaximum) / 2;
                 }
                 
                 if (ApplicationView.ShowDialogWindow(vm, L10n.Localize("Chart_Note", null), 300, 300) == true)
@@ -411,6 +412,10 @@ namespace Velsavel.Products.AquaflexApp.Windows
                     new OxyPlotCustomCommand<ChartModelPlotSelection>("Edit Chart", arg =>
                     {
                         ChartEditIsVisible = true;
+                    }, false),
+                    new OxyPlotCustomCommand<ChartModelPlotSelection>("Print Chart", arg =>
+                    {
+                        PrintActiveChart();
                     }, false)
                 });
 

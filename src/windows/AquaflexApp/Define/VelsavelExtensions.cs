@@ -30,6 +30,7 @@ namespace Velsavel.Products.AquaflexApp.Windows
 
                     var twinfo = new System.Diagnostics.ProcessStartInfo(path);
                     twinfo.Arguments = "/S";
+                    twinfo.UseShellExecute = true;
 
                     var p = System.Diagnostics.Process.Start(twinfo);
                     App.Current.Dispatcher.Invoke(() =>

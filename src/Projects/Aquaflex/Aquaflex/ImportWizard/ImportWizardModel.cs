@@ -116,7 +116,7 @@ namespace Velsavel.Products.AquaflexApp.Windows.ImportWizard
 
             OpenFileCommand = new RelayCommand((object item) =>
             {
-                OpenFile();
+                OnNext(fileSelectView);
             });
 
             SensorSelectedCommand = new RelayCommand((object item) =>
@@ -167,6 +167,7 @@ namespace Velsavel.Products.AquaflexApp.Windows.ImportWizard
                     ShowPage(completeView);
                     ImportCompleteMessage = "Opening the file failed with error:\r\n";
                     ImportCompleteMessage += ex.Message.ToString();
+                    OnPropertyChanged("ImportCompleteMessage");
                     HideBack();
                     HideNext();
                 }
