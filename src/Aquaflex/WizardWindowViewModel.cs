@@ -335,6 +335,7 @@ namespace Velsavel.Products.AquaflexApp.Windows
                 else
                 {
                     NextVisibilty = Visibility.Visible;
+                    CancelButtonText = L10n.Localize("Label_Cancel", null);
                 }
 
                 if (index == 0)

@@ -275,7 +275,7 @@ namespace AquaflexApp.Tests
         // ---- the device database merge ----
 
         [Fact]
-        public void Device_database_merge_pulls_new_readings_and_the_newer_profile_pushes_local_readings_and_remaps_chart_traces()
+        public void Device_database_merge_pulls_new_readings_and_the_newer_profile_pushes_local_readings_and_remaps_chart_traces_and_push_only_pulls_nothing()
         {
             var t1 = DateTime.UtcNow.AddHours(-5);
             var local = _db.DatabaseManager;
@@ -292,7 +292,18 @@ namespace AquaflexApp.Tests
                 conn.Save(chart, false);
             }
 
+            // push only: the local reading goes to the device, nothing comes back
             var setting = new SyncSetting { Uid = "dev", SyncType = "TEST", Mode = SyncSetting.SyncMode.Push };
+            SyncDevice.SyncDeviceDatabase(local, device, setting, DateTime.UtcNow.AddDays(-7), DateTime.UtcNow, CancellationToken.None);
+            using (var conn = local.OpenConnection())
+            {
+                Assert.Equal("Local name", conn.Select<SensorProfile>(q => q.Uid == "S1").Single().Name);
+                Assert.Equal(new[] { 10.0, 11.0 }, Readings(conn, "S1").Select(q => q.Moisture));
+                Assert.Empty(conn.Select<SensorProfile>(q => q.Uid == "S2"));
+                Assert.Empty(conn.Select<ChartProfile>());
+            }
+
+            setting.Mode = SyncSetting.SyncMode.PushPull;
             SyncDevice.SyncDeviceDatabase(local, device, setting, DateTime.UtcNow.AddDays(-7), DateTime.UtcNow, CancellationToken.None);
 
             using (var conn = local.OpenConnection())

@@ -30,7 +30,8 @@ namespace Velsavel.Products.AquaflexApp.Windows
 
 				double meters = 0;
 
-				Double.TryParse(text, out meters);
+				if (!Double.TryParse(text, out meters))
+					return System.Windows.DependencyProperty.UnsetValue;
 
 				switch (Velsavel.Data.ValueUnitConverters.Default.RainfallUnit)
 				{

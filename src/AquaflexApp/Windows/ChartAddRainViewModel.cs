@@ -143,10 +143,10 @@ namespace Velsavel.Products.AquaflexApp.Windows
 
 		public void OnSelectedRaingauge(SensorProfile profile)
 		{
+			RaingaugeValues.Clear();
+
 			if (profile == null)
 				return;
-
-			RaingaugeValues.Clear();
 
 			using (var con = VelsavelApp.Current.OpenDbConnection())
 			{

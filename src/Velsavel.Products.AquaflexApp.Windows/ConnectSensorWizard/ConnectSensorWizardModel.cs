@@ -828,7 +828,7 @@ namespace Velsavel.Products.AquaflexApp.Windows.ConnectSensorWizard
             SensorDataCollection data = new SensorDataCollection();
 
             logger.DownloadProgressChanged += Logger_DownloadProgressChanged;
-            logger.DownloadComplete += (s, e) =>
+            EventHandler<DownloadProgressChangedEventArgs> downloadComplete = (s, e) =>
             {
                 data = e.Data;
 
@@ -840,6 +840,7 @@ namespace Velsavel.Products.AquaflexApp.Windows.ConnectSensorWizard
                 };
                 DownloadDataConnectorDownloadProgressChanged(logger, p2);
             };
+            logger.DownloadComplete += downloadComplete;
 
             try
             {
@@ -858,6 +859,7 @@ namespace Velsavel.Products.AquaflexApp.Windows.ConnectSensorWizard
             finally
             {
                 logger.DownloadProgressChanged -= Logger_DownloadProgressChanged;
+                logger.DownloadComplete -= downloadComplete;
             }
             return data;
         }
@@ -999,7 +1001,7 @@ namespace Velsavel.Products.AquaflexApp.Windows.ConnectSensorWizard
                         }
                         if (connectedModel.Connector is SI177ConnectableLogger)
                         {
-                            (connectedModel as ConnectedSI177LoggerModel).Logger.SetTimeAsync(DateTime.UtcNow);
+                            (connectedModel as ConnectedSI177LoggerModel).Logger.SetTimeAsync(DateTime.UtcNow).Wait();
                         }
                     }).ContinueWith((t) =>
                     {
@@ -1033,7 +1035,7 @@ namespace Velsavel.Products.AquaflexApp.Windows.ConnectSensorWizard
                         }
                         if (connectedModel.Connector is SI177ConnectableLogger)
                         {
-                            (connectedModel as ConnectedSI177LoggerModel).Logger.SetTimeAsync(DateTime.UtcNow);
+                            (connectedModel as ConnectedSI177LoggerModel).Logger.SetTimeAsync(DateTime.UtcNow).Wait();
                         }
                     }).ContinueWith((t) =>
                     {

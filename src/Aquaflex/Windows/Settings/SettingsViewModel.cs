@@ -415,6 +415,7 @@ namespace Velsavel.Products.AquaflexApp.Windows
 		{
 			base.OnInactive();
 
+			var sensorProfiles = this._sensorProfiles.ToList();
 			Task.Run(() =>
 			{
 				if (this._settingsChanged)
@@ -428,7 +429,7 @@ namespace Velsavel.Products.AquaflexApp.Windows
 					this._sensorsChanged = false;
 					using (var connection = VelsavelApp.Current.OpenDbConnection())
 					{
-						connection.SaveAll(this._sensorProfiles, false);
+						connection.SaveAll(sensorProfiles, false);
 					}
 				}
 			});

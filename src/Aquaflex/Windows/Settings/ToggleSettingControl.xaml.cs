@@ -7,11 +7,11 @@ namespace Velsavel.Products.AquaflexApp.Windows
 {
 	public partial class ToggleSettingControl : UserControl
 	{
-		public static readonly DependencyProperty TitleProperty = DependencyProperty.Register("TitleProperty", typeof(string), typeof(SettingComboBoxControl));
+		public static readonly DependencyProperty TitleProperty = DependencyProperty.Register("Title", typeof(string), typeof(ToggleSettingControl));
 
-		public static readonly DependencyProperty DescriptionProperty = DependencyProperty.Register("DescriptionProperty", typeof(string), typeof(SettingComboBoxControl));
+		public static readonly DependencyProperty DescriptionProperty = DependencyProperty.Register("Description", typeof(string), typeof(ToggleSettingControl));
 
-		public static readonly DependencyProperty StateProperty = DependencyProperty.Register("StateProperty", typeof(bool), typeof(SettingComboBoxControl));
+		public static readonly DependencyProperty StateProperty = DependencyProperty.Register("State", typeof(bool), typeof(ToggleSettingControl));
 
 		public string Title
 		{

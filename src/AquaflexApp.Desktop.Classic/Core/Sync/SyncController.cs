@@ -74,6 +74,8 @@ namespace Velsavel.Products.AquaflexApp.Windows.Sync
 					foreach(ISyncDevice device in t.Result) {
 						OnDeviceConnected(device);
 					}
+				} else {
+					Debug.Error("SyncController: device search failed: {0}", t.Exception.InnerException.Message);
 				}
 			});
 		}

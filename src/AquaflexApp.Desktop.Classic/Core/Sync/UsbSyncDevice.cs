@@ -106,7 +106,8 @@ namespace Velsavel.Products.AquaflexApp.Windows.Sync
 						pd.DownloadFile(f, tempname);
 						mtpDatabasePath = tempname;
 						mtpDatabaseFile = f;
-					} catch {
+					} catch(Exception e) {
+						throw new SyncDeviceException(this, string.Format("Aquaflex database download failed: {0}", e.Message));
 					} finally {
 						pd.Disconnect();
 					}
@@ -161,7 +162,8 @@ namespace Velsavel.Products.AquaflexApp.Windows.Sync
 				PortableDeviceFolder folder = device.GetContents(new PortableDeviceFolder("DEVICE","DEVICE"));
 				
 				dblist.AddRange(ScanFolderForDatabaseFile(folder));
-			} catch {
+			} catch(Exception e) {
+				throw new SyncDeviceException(this, string.Format("Aquaflex database search failed: {0}", e.Message));
 			} finally {
 				device.Disconnect();
 			}

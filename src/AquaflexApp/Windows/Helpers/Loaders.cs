@@ -14,6 +14,7 @@ namespace Velsavel.Products.AquaflexApp.Windows
 			bmp.StreamSource = global::Xamarin.Velsavel.ResourceLoader.GetEmbeddedResourceStream(typeof(global::Xamarin.Velsavel.ResourceLoader).Assembly, resourceFileName);
 			bmp.CacheOption = BitmapCacheOption.OnLoad;
 			bmp.EndInit();
+			bmp.StreamSource.Dispose();
 			bmp.Freeze();
 
 			return bmp;
@@ -26,6 +27,7 @@ namespace Velsavel.Products.AquaflexApp.Windows
 			bmp.StreamSource = global::Xamarin.Velsavel.ResourceLoader.GetEmbeddedResourceStream(asmType.Assembly, resourceFileName);
 			bmp.CacheOption = BitmapCacheOption.OnLoad;
 			bmp.EndInit();
+			bmp.StreamSource.Dispose();
 			bmp.Freeze();
 
 			return bmp;

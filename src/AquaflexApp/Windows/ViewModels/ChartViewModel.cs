@@ -347,6 +347,8 @@ namespace Velsavel.Products.AquaflexApp.Windows
 
             noteMenuItem = new PageViewMenuItemViewModel("Add note", Loaders.LoadEmbeddedImageFromVelsavelLib("Xamarin.Velsavel.Images.IconNote64.png"), (s, e) =>
             {
+                if (ActiveChartProfile == null)
+                    return;
                 var vm = new ChartAddNoteViewModel();
                 if(activeChartModel != null)
                 {
@@ -769,7 +771,7 @@ namespace Velsavel.Products.AquaflexApp.Windows
                 }    
                 try
                 {
-                    VelsavelApp.Settings.ActiveChartProfileId = cp.Id;
+                    VelsavelApp.Settings.ActiveChartProfileId = cp != null ? cp.Id : 0;
                     VelsavelApp.Settings.SaveSettings(false);
                 }
                 catch { }

@@ -115,6 +115,10 @@ namespace Velsavel.Products.AquaflexApp.Windows.Bluetooth
                         {
                             _gatt = service;
                         }
+                        else
+                        {
+                            service.Dispose();
+                        }
                     }
 
                     if (_gatt != null)
@@ -133,8 +137,9 @@ namespace Velsavel.Products.AquaflexApp.Windows.Bluetooth
                                 }
                             }
                         }
-                        catch (Exception)
+                        catch (Exception ex)
                         {
+                            Velsavel.Debug.Error("ConnectableSI177Logger : characteristics of {0} failed with {1}", Name, ex.Message);
                         }
                     }
                 }
@@ -142,6 +147,7 @@ namespace Velsavel.Products.AquaflexApp.Windows.Bluetooth
 
             if (State != ConnectableDeviceState.Connecting)
             {
+                _connectWaitHandle.Set();
                 return;     // ** EARLY ** Cancelled connection 
             }
 
@@ -149,10 +155,12 @@ namespace Velsavel.Products.AquaflexApp.Windows.Bluetooth
 
             if (State != ConnectableDeviceState.Connecting)
             {
+                _connectWaitHandle.Set();
                 return;     // ** EARLY ** Cancelled or Error
             }
 
             State = ConnectableDeviceState.Connected;
+            _connectWaitHandle.Set();
             StartHeatbeat();
         }
 
@@ -165,6 +173,14 @@ namespace Velsavel.Products.AquaflexApp.Windows.Bluetooth
             _readCharacteristicReset.WaitOne(disconnectWaitTimeout);
 
             _disconnectWaitHandle.Reset();
+
+            CloseGatt();
+            if (_device != null)
+            {
+                _device.Dispose();
+                _device = null;
+            }
+            _disconnectWaitHandle.Set();
 
             if (!_disconnectWaitHandle.WaitOne(disconnectWaitTimeout))
             {
@@ -190,7 +206,7 @@ namespace Velsavel.Products.AquaflexApp.Windows.Bluetooth
 
             var task = gattCharacteristic.WriteValueAsync(value.AsBuffer(), GattWriteOption.WriteWithResponse).AsTask();
 
-            return task.Wait(800);
+            return task.Wait(800) && task.Result == GattCommunicationStatus.Success;
         }
 
         protected override byte[] ReadCharacteristic(string uuid)
@@ -231,10 +247,11 @@ namespace Velsavel.Products.AquaflexApp.Windows.Bluetooth
 
             var task = gattCharacteristic.ReadValueAsync(BluetoothCacheMode.Uncached).AsTask();
             
-            if (task.Wait(1600))
+            if (task.Wait(1600) && task.Result.Status == GattCommunicationStatus.Success)
             {
                 result = task.Result.Value.ToArray();
             }
+            _readCharacteristicReset.Set();
 
             return result;
         }
@@ -263,7 +280,7 @@ namespace Velsavel.Products.AquaflexApp.Windows.Bluetooth
                 Thread.Sleep(disconnectWaitTimeout);
             }
 
-            return _gattCharacteristics.FirstOrDefault(q => q.Uuid == guid);
+            return _gattCharacteristics?.FirstOrDefault(q => q.Uuid == guid);
         }
 
         private void CloseGatt()
@@ -370,6 +387,7 @@ namespace Velsavel.Products.AquaflexApp.Windows.Bluetooth
                         {
                             _watcherDiscovered.TryAdd(deviceInfo.Id, deviceInfo);
                         }
+                        device?.Dispose();
                     }
                     catch (Exception)
                     {

@@ -256,7 +256,7 @@ namespace Velsavel.Data.Sync
                             }
                         }
 
-                        if (deviceVersionNumber <= localVersionNumber)
+                        if (deviceVersionNumber <= localVersionNumber && settings.Mode != SyncSetting.SyncMode.Push)
                         {
                             localConn.Save<SensorProfile>(localProfile, false);
 
@@ -377,7 +377,7 @@ namespace Velsavel.Data.Sync
                         {
 
                         }
-                        else if (item.ProfileSyncDirection == ProfileSyncDirection.PullFromDevice)
+                        else if (item.ProfileSyncDirection == ProfileSyncDirection.PullFromDevice && settings.Mode != SyncSetting.SyncMode.Push)
                         {
                             localProfile.Name = remoteProfile.Name;
                             localProfile.Modified = remoteProfile.Modified;
@@ -407,7 +407,7 @@ namespace Velsavel.Data.Sync
 
                             localConn.Save<ChartProfile>(localProfile, false);
                         }
-                        else if (item.ProfileSyncDirection == ProfileSyncDirection.PushToDevice)
+                        else if (item.ProfileSyncDirection == ProfileSyncDirection.PushToDevice && settings.Mode != SyncSetting.SyncMode.Pull)
                         {
                             remoteProfile.Name = localProfile.Name;
                             remoteProfile.Modified = localProfile.Modified;

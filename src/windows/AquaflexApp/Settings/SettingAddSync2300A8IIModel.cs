@@ -261,7 +261,7 @@ namespace Velsavel.Products.AquaflexApp.Windows
                     var version = (byte)(data[0] >> 8);
                     var build = (byte)(data[0]);
 
-                    TestDescriptionText = string.Format("Detected module {0}, version {1}", build, version);
+                    TestDescriptionText = string.Format("Detected module {0}, version {1}.{2}", deviceId, version, build);
 
                     port.Close();
                 }

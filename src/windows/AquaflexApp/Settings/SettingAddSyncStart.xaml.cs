@@ -200,6 +200,8 @@ namespace Velsavel.Products.AquaflexApp.Windows
                     if (port.TryConnectToVelsavelProduct(out connector))
                     {
                         connector.ConnectProduct();
+                        if (cancelConnect)
+                            return;
 
                         if (connector is SI95ProductConnector)
                         {
@@ -230,7 +232,8 @@ namespace Velsavel.Products.AquaflexApp.Windows
 
                     TestDescriptionText = L10n.Localize("Settings_SyncAddTestDescriptionFailed");
                     Velsavel.Debug.Error("Connect: connect sensor failed with {0}", e.Message);
-                    MessageBox.Show(string.Format("Could not connect to the sensor for the following reason: {0}", e.Message), "Connect failed");
+                    if (!cancelConnect)
+                        MessageBox.Show(string.Format("Could not connect to the sensor for the following reason: {0}", e.Message), "Connect failed");
                 }
                 finally
                 {

@@ -48,7 +48,7 @@ namespace Velsavel.Products.AquaflexApp.Windows.Sync
 		
 		public string Path { get; private set; }
 
-		bool	_ignoreFaultyInputs;
+		bool	_ignoreFaultyInputs = true;
 	
 		/// <summary>
 		/// Default constructor
@@ -182,7 +182,7 @@ namespace Velsavel.Products.AquaflexApp.Windows.Sync
 								// Setup profile
 								if (profile == null) 
 								{
-									profile = new SensorProfile { Created = DateTime.Now, DataType = typeof(AnalogData).FullName, Uid = reg.Uid, Name = string.Format ("Modbus2300A8II Analog {1}", prefs.Address, syncSetting.Uid), };
+									profile = new SensorProfile { Created = DateTime.Now, DataType = typeof(AnalogData).FullName, Uid = reg.Uid, Name = string.Format ("Modbus2300A8II Analog {1}", prefs.Address, reg.Uid), };
 									dataCollection [profile] = new List<ISensorData> ();
 								}
 								// Create data if not setup already

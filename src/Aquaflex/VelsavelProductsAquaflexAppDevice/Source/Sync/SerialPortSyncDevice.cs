@@ -120,7 +120,7 @@ namespace Velsavel.Products.AquaflexApp.Windows.Sync
 					}
 
 					// Download the latest data from the sensor
-					var dataCollection = DownloadDataFromConnector (connector, localLast);
+					var dataCollection = DownloadDataFromConnector (connector, localLast ?? syncTimeLimit);
 
 					var profiles = dataCollection.Keys.Where(q=>q.Uid == connector.ProductSerial);
 					

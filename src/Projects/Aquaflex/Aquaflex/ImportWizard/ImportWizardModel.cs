@@ -239,6 +239,7 @@ namespace Velsavel.Products.AquaflexApp.Windows.ImportWizard
                 {
                     ImportCompleteMessage = "The import has completed successfully";
                 }                
+                OnPropertyChanged("ImportCompleteMessage");
 
             }
             else
@@ -305,7 +306,7 @@ namespace Velsavel.Products.AquaflexApp.Windows.ImportWizard
 
         void ScanCSVFile(string filename)
         {
-            using (var stream = new FileStream(filename, FileMode.Open))
+            using (var stream = new FileStream(filename, FileMode.Open, FileAccess.Read, FileShare.ReadWrite))
             {
                 CSVImport csv = new CSVImport(stream, filename);
 
@@ -416,6 +417,7 @@ namespace Velsavel.Products.AquaflexApp.Windows.ImportWizard
                 catch (Exception ex)
                 {
                     MessageBox.Show(String.Format("Import DB3 error: {0}", ex.ToString()));
+                    throw;
                 }
 
                 SetProgress(0,Visibility.Hidden);
@@ -430,7 +432,7 @@ namespace Velsavel.Products.AquaflexApp.Windows.ImportWizard
                 SetProgress(0);
 
                 SensorDataCollection data = null;
-                using (var stream = new FileStream(filename, FileMode.Open))
+                using (var stream = new FileStream(filename, FileMode.Open, FileAccess.Read, FileShare.ReadWrite))
                 {
                     CSVImport csv = new CSVImport(stream, filename);
                     data = csv.GetSensorsData(stream);
@@ -474,7 +476,8 @@ namespace Velsavel.Products.AquaflexApp.Windows.ImportWizard
                              continue;
                          }
 
-                         var dataProfile = data.Where(q => q.Key.Uid == importprofile.Uid).Select(q => q.Value).FirstOrDefault();
+                         var dataProfile = data.Where(q => q.Key.Uid == importprofile.Uid).Select(q => q.Value).FirstOrDefault()
+                             .Where(q => q.DataDateTimeUtc >= from.ToUniversalTime() && q.DataDateTimeUtc < to.ToUniversalTime()).ToList();
                          
                          var latest = localProfile.LatestDataTimeStamp;
                          if (dataProfile.Count > 0)
@@ -639,7 +642,7 @@ namespace Velsavel.Products.AquaflexApp.Windows.ImportWizard
                             var importid = conn.Name.Replace(" ", "") + "." + chart.GRAPH_ID.ToString();
 
                             var local = (from q in localProfiles
-                                         where q.Preferences != null && q.Preferences.Contains("\"ImportId\":\"" + importid)
+                                         where q.Preferences != null && q.Preferences.Contains("\"ImportId\":\"" + importid + "\"")
                                          select q).FirstOrDefault();
 
                             if (local == null)
