@@ -5,9 +5,9 @@ namespace Velsavel.Products.AquaflexApp.Windows.ConnectSensorWizard
     /// <summary>
     /// Interaction logic for ConnectLoggerSI177.xaml
     /// </summary>
-    public partial class ConnectLoggerSI77 : UserControl
+    public partial class ConnectLoggerSI177 : UserControl
     {
-        public ConnectLoggerSI77()
+        public ConnectLoggerSI177()
         {
             InitializeComponent();
         }

@@ -385,7 +385,7 @@ namespace Velsavel.Products.AquaflexApp.Windows.ConnectSensorWizard
             startView = new ConnectSensorWizardStart();
             si95View = new ConnectSensorSI95();
             si162View = new ConnectSensorSI162();
-            si177View = new ConnectLoggerSI77();
+            si177View = new ConnectLoggerSI177();
             completeView = new ConnectSensorWizardComplete();
             Width = 500;
             Height = 550;
