@@ -485,7 +485,7 @@ namespace Velsavel.Products.AquaflexApp.Windows.ConnectSensorWizard
 
             if (connectedProduct != null)
             {
-                ((IDisposable)connectedProduct).Dispose();
+                connectedProduct.Dispose();
             }
 
             try
@@ -625,7 +625,7 @@ namespace Velsavel.Products.AquaflexApp.Windows.ConnectSensorWizard
         void SetConnectedProduct(IProductConnector product)
         {
             if (connectedProduct != null)
-                ((IDisposable)connectedProduct).Dispose();
+                connectedProduct.Dispose();
 
             if (product is SI95ProductConnector)
             {
@@ -885,7 +885,7 @@ namespace Velsavel.Products.AquaflexApp.Windows.ConnectSensorWizard
 
             if (e is DownloadBlockProgressEventArgs)
             {
-                var data = (e as DownloadBlockProgressEventArgs).BlockSensorDataCollection as SensorDataCollection;
+                var data = (e as DownloadBlockProgressEventArgs).BlockSensorDataCollection;
                 if (data == null)
                     return;
                 using (var db = VelsavelApp.Current.OpenDbConnection())
