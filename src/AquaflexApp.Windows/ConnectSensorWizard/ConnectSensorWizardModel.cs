@@ -832,13 +832,13 @@ namespace Velsavel.Products.AquaflexApp.Windows.ConnectSensorWizard
             {
                 data = e.Data;
 
-                DownloadBlockProgressEventArgs p2 = new DownloadBlockProgressEventArgs()
+                DownloadBlockProgressEventArgs blockProgress = new DownloadBlockProgressEventArgs()
                 {
                     PercentComplete = e.Percent,
                     Cancel = e.Cancel,
                     BlockSensorDataCollection = e.Data
                 };
-                DownloadDataConnectorDownloadProgressChanged(logger, p2);
+                DownloadDataConnectorDownloadProgressChanged(logger, blockProgress);
             };
             logger.DownloadComplete += downloadComplete;
 
@@ -866,15 +866,15 @@ namespace Velsavel.Products.AquaflexApp.Windows.ConnectSensorWizard
 
         void Logger_DownloadProgressChanged(object sender, DownloadProgressChangedEventArgs e)
         {
-            var p2 = new DownloadBlockProgressEventArgs()
+            var blockProgress = new DownloadBlockProgressEventArgs()
             {
                 PercentComplete = e.Percent,
                 Cancel = e.Cancel,
                 BlockSensorDataCollection = e.Data
             };
 
-            DownloadDataConnectorDownloadProgressChanged(sender, p2);
-            e.Cancel = p2.Cancel;
+            DownloadDataConnectorDownloadProgressChanged(sender, blockProgress);
+            e.Cancel = blockProgress.Cancel;
         }
 
 
