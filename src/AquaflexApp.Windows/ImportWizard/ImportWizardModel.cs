@@ -405,7 +405,7 @@ namespace Velsavel.Products.AquaflexApp.Windows.ImportWizard
 
                 SetProgress(0);
 
-                var localDbManager = ((VelsavelApp.Current.Db as GenericDatabase).DatabaseManager);
+                var localDbManager = VelsavelApp.Current.Db.DatabaseManager;
                 SetProgress(10);
                 SQLiteNetDbManager deviceDbManager = new SQLiteNetDbManager(filename);
                 try
