@@ -517,10 +517,10 @@ namespace Velsavel.Products.AquaflexApp.Windows.ImportWizard
                     var charts = conn.Select<tblGraph>();
                     var chartTraces = conn.Select<tblTraceData>();
                     var annotations = conn.Select<tblXAxisAnnotations>();
-                    using (var model = VelsavelApp.Current.OpenDbConnection())
+                    using (var localDb = VelsavelApp.Current.OpenDbConnection())
                     {
-                        var localProfiles = model.Select<ChartProfile>();
-                        var localAnnotations = model.List<ChartAnnotation>("Select Id, SensorId, Timestamp FROM ChartAnnotation");
+                        var localProfiles = localDb.Select<ChartProfile>();
+                        var localAnnotations = localDb.List<ChartAnnotation>("Select Id, SensorId, Timestamp FROM ChartAnnotation");
 
                         foreach (var importprofile in importProfiles)
                         {
@@ -538,7 +538,7 @@ namespace Velsavel.Products.AquaflexApp.Windows.ImportWizard
                                 continue;
                             }
 
-                            var localProfile = model.Select<SensorProfile>(q => q.Uid == importprofile.Uid).FirstOrDefault();
+                            var localProfile = localDb.Select<SensorProfile>(q => q.Uid == importprofile.Uid).FirstOrDefault();
 
                             if (localProfile == null)
                             {
@@ -569,8 +569,8 @@ namespace Velsavel.Products.AquaflexApp.Windows.ImportWizard
 
                             localProfile.LatestDataTimeStamp = latest;
 
-                            model.Save<SensorProfile>(localProfile, false);
-                            model.InsertSensorData(localProfile, dataProfile, false);
+                            localDb.Save<SensorProfile>(localProfile, false);
+                            localDb.InsertSensorData(localProfile, dataProfile, false);
 
                             var annos = (from q in annotations
                                          where q.LOCATION_ID == config.LOCATION_ID
@@ -595,7 +595,7 @@ namespace Velsavel.Products.AquaflexApp.Windows.ImportWizard
                                         YPosition = 10
                                     };
 
-                                    model.Save<ChartAnnotation>(exist, false);
+                                    localDb.Save<ChartAnnotation>(exist, false);
                                 }
                             }
                         }
@@ -624,7 +624,7 @@ namespace Velsavel.Products.AquaflexApp.Windows.ImportWizard
                                     continue;
                                 }
 
-                                var localProfile = model.Select<SensorProfile>(q => q.Uid == importprofile.Uid).FirstOrDefault();
+                                var localProfile = localDb.Select<SensorProfile>(q => q.Uid == importprofile.Uid).FirstOrDefault();
 
                                 if (localProfile == null)
                                 {
@@ -656,7 +656,7 @@ namespace Velsavel.Products.AquaflexApp.Windows.ImportWizard
 
                                 foreach (var st in sensorTraces)
                                 {
-                                    int dataIndex = st.LocalProfile.Id;
+                                    int profileId = st.LocalProfile.Id;
 
                                     string colour = null;
 
@@ -666,7 +666,7 @@ namespace Velsavel.Products.AquaflexApp.Windows.ImportWizard
                                         {
                                             Colour = colour,
                                             DataIndex = i,
-                                            Id = dataIndex,
+                                            Id = profileId,
                                             Uid = st.LocalProfile.Uid
                                         });
                                     }
@@ -700,7 +700,7 @@ namespace Velsavel.Products.AquaflexApp.Windows.ImportWizard
 
                                 local.SetPreferences<ChartPreferences>(preferences);
 
-                                model.Save<ChartProfile>(local, false);
+                                localDb.Save<ChartProfile>(local, false);
                             }
 
                         }
