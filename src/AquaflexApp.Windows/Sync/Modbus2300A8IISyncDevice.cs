@@ -194,7 +194,7 @@ namespace Velsavel.Products.AquaflexApp.Windows.Sync
 								// Convert
 								var data = dataCollection [profile].FirstOrDefault () as AnalogData;
 								var value = regs [reg.Number];
-								data.Value = (double)value;
+								data.Value = value;
 
 								break;
 							}

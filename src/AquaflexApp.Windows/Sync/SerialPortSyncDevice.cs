@@ -208,7 +208,7 @@ namespace Velsavel.Products.AquaflexApp.Windows.Sync
 			if (!(e is Velsavel.Products.DownloadBlockProgressEventArgs))
 				return;
 
-			var dataCollection = (e as Velsavel.Products.DownloadBlockProgressEventArgs).BlockSensorDataCollection as SensorDataCollection;
+			var dataCollection = (e as Velsavel.Products.DownloadBlockProgressEventArgs).BlockSensorDataCollection;
 
 			// Save data back to local app database
 			using (var db = VelsavelApp.Current.OpenDbConnection())
