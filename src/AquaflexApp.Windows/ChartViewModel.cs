@@ -427,7 +427,6 @@ namespace Velsavel.Products.AquaflexApp.Windows
                         if (arg.Element is SensorLineSeries)
                         {
                             var series = arg.Element as SensorLineSeries;
-                            var timestamp = ChartConfig.OxyPlotOAToDateTimeConverter(arg.Position.Value.X);
                             
                             var vm = new ChartAddNoteViewModel
                             {
@@ -437,7 +436,7 @@ namespace Velsavel.Products.AquaflexApp.Windows
                                 SensorId = series.ChartTrace.Profile.Id,
                                 DataIndex = series.ChartTrace.DataIndex
                             };
-                            if (ApplicationView.ShowDialogWindow(vm, "Add Note for " + ((OxyPlot.Series.Series)series).Title, 300, 300) == true)
+                            if (ApplicationView.ShowDialogWindow(vm, "Add Note for " + series.Title, 300, 300) == true)
                             {
                                 SaveNoteToChartProfile(ActiveChartProfile, vm);
                             } 
@@ -455,8 +454,8 @@ namespace Velsavel.Products.AquaflexApp.Windows
 
         protected override void OnInactive()
         {
-            if (ActiveChartModel != null && ((PlotModel)ActiveChartModel).PlotView != null)
-                (((PlotModel)ActiveChartModel).PlotView as OxyPlot.Wpf.PlotView).Model = null;
+            if (ActiveChartModel != null && ActiveChartModel.PlotView != null)
+                (ActiveChartModel.PlotView as OxyPlot.Wpf.PlotView).Model = null;
             base.OnInactive();
         }
 
@@ -630,7 +629,7 @@ namespace Velsavel.Products.AquaflexApp.Windows
             var chartModel = sender as ChartModel;
             if (chartModel == ActiveChartModel)
             {
-                (sender as ChartModel).InvalidatePlot(true);
+                chartModel.InvalidatePlot(true);
                 ApplicationView.RefreshWindow();
             }
         }
