@@ -79,7 +79,7 @@ namespace Velsavel.Products.AquaflexApp.Windows
             if (Model != null)
             {
                 var profile = Model.Profile;
-                profile = SaveChartModeToProfile(Model, profile);
+                profile = SaveChartModelToProfile(Model, profile);
 
                 Model.Profile = profile;
 
@@ -127,7 +127,7 @@ namespace Velsavel.Products.AquaflexApp.Windows
 
         #region Model update methods
 
-        private ChartProfile SaveChartModeToProfile(ChartModel model, ChartProfile profile)
+        private ChartProfile SaveChartModelToProfile(ChartModel model, ChartProfile profile)
         {
             if (model == null)
                 return null;

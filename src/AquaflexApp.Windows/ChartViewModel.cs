@@ -65,7 +65,7 @@ namespace Velsavel.Products.AquaflexApp.Windows
                 saveMenuItem.IsVisible = value;
                 createMenuItem.IsVisible = !value;
                 editMenuItem.IsVisible = !value;
-                SetChartMenuItemsVisiblity(!value);
+                SetChartMenuItemsVisibility(!value);
                 OnPropertiesChanged("ChartCreateIsVisible", "ChartEditIsVisible", "ChartIsVisible");
                 var vm = new ChartProfileEditViewModel(new ChartModel());
                 SetViewModel(value ? vm : null);
@@ -82,7 +82,7 @@ namespace Velsavel.Products.AquaflexApp.Windows
                 saveMenuItem.IsVisible = value;
                 createMenuItem.IsVisible = !value;
                 editMenuItem.IsVisible = !value;
-                SetChartMenuItemsVisiblity(!value);
+                SetChartMenuItemsVisibility(!value);
                 OnPropertiesChanged("ChartCreateIsVisible", "ChartEditIsVisible", "ChartIsVisible");
                 SetViewModel(value ? EditViewModel : null);
                 if (EditViewModel.Model != null)
@@ -373,15 +373,15 @@ namespace Velsavel.Products.AquaflexApp.Windows
                         if (arg.Element is TextAnnotation)
                         {
                             var note = arg.Element as TextAnnotation;
-                            var annoation = note.Tag as ChartAnnotation;
+                            var annotation = note.Tag as ChartAnnotation;
                             var vm = new ChartAddNoteViewModel
                             {
-                                NoteText = annoation.Content,
-                                SensorId = annoation.SensorId,
-                                DataIndex = annoation.DataIndex,
-                                Timestamp = annoation.Timestamp,
-                                YPosition = annoation.YPosition,
-                                Id = annoation.Id
+                                NoteText = annotation.Content,
+                                SensorId = annotation.SensorId,
+                                DataIndex = annotation.DataIndex,
+                                Timestamp = annotation.Timestamp,
+                                YPosition = annotation.YPosition,
+                                Id = annotation.Id
                             };
                             if (ApplicationView.ShowDialogWindow(vm, "Edit note", 300, 300) == true)
                             {
@@ -395,15 +395,15 @@ namespace Velsavel.Products.AquaflexApp.Windows
                         if (arg.Element is TextAnnotation)
                         {
                             var note = arg.Element as TextAnnotation;
-                            var annoation= note.Tag as ChartAnnotation;
+                            var annotation= note.Tag as ChartAnnotation;
                             var vm = new ChartAddNoteViewModel
                             {
-                                NoteText = annoation.Content,
-                                SensorId = annoation.SensorId,
-                                DataIndex = annoation.DataIndex,
-                                Timestamp = annoation.Timestamp,
-                                YPosition = annoation.YPosition,
-                                Id = annoation.Id
+                                NoteText = annotation.Content,
+                                SensorId = annotation.SensorId,
+                                DataIndex = annotation.DataIndex,
+                                Timestamp = annotation.Timestamp,
+                                YPosition = annotation.YPosition,
+                                Id = annotation.Id
                             };
                             DeleteNoteFromChartProfile(ActiveChartProfile, vm);
                         }   
@@ -482,7 +482,7 @@ namespace Velsavel.Products.AquaflexApp.Windows
                     GetChartList(true);
                 }
             }
-            SetChartMenuItemsVisiblity(true);
+            SetChartMenuItemsVisibility(true);
         }
 
         private void SetViewModel(object viewModel)
@@ -552,7 +552,7 @@ namespace Velsavel.Products.AquaflexApp.Windows
             });
         }
 
-        private void SetChartMenuItemsVisiblity(bool state)
+        private void SetChartMenuItemsVisibility(bool state)
         {
              trashMenuItem.IsVisible = state;
              exportMenuItem.IsVisible = state;
@@ -608,17 +608,17 @@ namespace Velsavel.Products.AquaflexApp.Windows
         {
             if(noteModel.Id != null)
             {
-                ChartAnnotation annotaion;
+                ChartAnnotation annotation;
                 using (var db = VelsavelApp.Current.OpenDbConnection())
                 {
                     db.Delete(typeof(ChartAnnotation), "Id = {0} AND DataIndex = {1}", noteModel.Id, noteModel.DataIndex);
                 }
-                annotaion = new ChartAnnotation
+                annotation = new ChartAnnotation
                 {
                     Id = noteModel.Id ?? activeChartModel.GetTextAnnotations().Count + 1
                 };
 
-                activeChartModel.RemoveAnnotation(annotaion);
+                activeChartModel.RemoveAnnotation(annotation);
                 activeChartModel.InvalidatePlot(true);
             }
             
