@@ -200,10 +200,10 @@ namespace Velsavel.Products.AquaflexApp.Windows
 				{
 					con.DeleteSensorProfileAndRelated(profile);
 					
-					var mainWindow = ApplicationView.CurrentModel.PageViewModels.FirstOrDefault(q => q is ChartViewModel) as ChartViewModel;
+					var chartViewModel = ApplicationView.CurrentModel.PageViewModels.FirstOrDefault(q => q is ChartViewModel) as ChartViewModel;
 
-                    if (mainWindow != null)
-                        mainWindow.OnSensorDeleted(profile);
+                    if (chartViewModel != null)
+                        chartViewModel.OnSensorDeleted(profile);
 
 					RaingaugeProfiles.Remove(profile);
 
