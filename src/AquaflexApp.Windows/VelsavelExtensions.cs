@@ -28,11 +28,11 @@ namespace Velsavel.Products.AquaflexApp.Windows
                     App.Current.WindowsAppSettings.UpdateInstallerPath = path;
                     App.Current.WindowsAppSettings.Save();
 
-                    var twinfo = new System.Diagnostics.ProcessStartInfo(path);
-                    twinfo.Arguments = "/S";
-                    twinfo.UseShellExecute = true;
+                    var startInfo = new System.Diagnostics.ProcessStartInfo(path);
+                    startInfo.Arguments = "/S";
+                    startInfo.UseShellExecute = true;
 
-                    var p = System.Diagnostics.Process.Start(twinfo);
+                    System.Diagnostics.Process.Start(startInfo);
                     App.Current.Dispatcher.Invoke(() =>
                     {
                         App.Current.Shutdown();
