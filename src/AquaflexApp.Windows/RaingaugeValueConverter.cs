@@ -31,19 +31,19 @@ namespace Velsavel.Products.AquaflexApp.Windows
 			{
 				var text = (value as string).Replace(ValueUnitConverters.Default.RainfallUnit, "");
 
-				double meters = 0;
+				double rainfall = 0;
 
-				if (!Double.TryParse(text, out meters))
+				if (!Double.TryParse(text, out rainfall))
 					return System.Windows.DependencyProperty.UnsetValue;
 
 				switch (ValueUnitConverters.Default.RainfallUnit)
 				{
-					case "inches":
-						return meters / 39.3701;
+					case ValueUnitConverters.Inches:
+						return rainfall / 39.3701;
 
-					case "mm":
+					case ValueUnitConverters.Millimetres:
 					default:
-						return meters / 1000;
+						return rainfall / 1000;
 				}
 			}
 
