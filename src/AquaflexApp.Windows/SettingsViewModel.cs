@@ -266,24 +266,24 @@ namespace Velsavel.Products.AquaflexApp.Windows
 		{
 			Task.Run(() =>
 				{
-					IEnumerable<SensorProfile> sensorprofiles;
-					IEnumerable<SyncSetting> syncsettingss;
+					IEnumerable<SensorProfile> sensorProfiles;
+					IEnumerable<SyncSetting> syncSettings;
 					using (var connection = VelsavelApp.Current.OpenDbConnection())
 					{
-						sensorprofiles = connection.Select<SensorProfile>();
-						syncsettingss = connection.Select<SyncSetting>();
+						sensorProfiles = connection.Select<SensorProfile>();
+						syncSettings = connection.Select<SyncSetting>();
 					}
 
 					App.Current.Dispatcher.Invoke(new Action(() =>
 						{
 							this._sensorProfiles.Clear();
 							this._syncSettings.Clear();
-							foreach (var profile in sensorprofiles)
+							foreach (var profile in sensorProfiles)
 							{
 								this._sensorProfiles.Add(profile);
 								profile.PropertyChanged += sensor_PropertyChanged;
 							}
-							foreach (var setting in syncsettingss)
+							foreach (var setting in syncSettings)
 							{
 								this._syncSettings.Add(setting);
 								setting.PropertyChanged += syncSetting_PropertyChanged;
@@ -375,13 +375,13 @@ namespace Velsavel.Products.AquaflexApp.Windows
 		{
 			if (!this.Updater.UpdateAvailable)
 			{
-				this.Updater.CheckForUpdateAsync(1500).ContinueWith(dt =>
+				this.Updater.CheckForUpdateAsync(1500).ContinueWith(task =>
 				{
-					if (dt.IsFaulted || dt.IsCanceled)
+					if (task.IsFaulted || task.IsCanceled)
 					{
 						this._updateDescriptionText = L10n.Localize("Settings_UpdateDescriptionCheckFailed", null);
 					}
-					else if (!dt.Result)
+					else if (!task.Result)
 					{
 						this._updateDescriptionText = L10n.Localize("Settings_UpdateDescriptionCheckNone", null);
 					}
@@ -390,13 +390,13 @@ namespace Velsavel.Products.AquaflexApp.Windows
 			}
 			else
 			{
-				this.Updater.DownloadAndInstallUpdateAsync().ContinueWith(dt =>
+				this.Updater.DownloadAndInstallUpdateAsync().ContinueWith(task =>
 				{
-					if (dt.IsFaulted || dt.IsCanceled)
+					if (task.IsFaulted || task.IsCanceled)
 					{
 						this._updateDescriptionText = L10n.Localize("Settings_UpdateDescriptionDownloadFailed", null);
 					}
-					else if (!dt.Result)
+					else if (!task.Result)
 					{
 						this._updateDescriptionText = L10n.Localize("Settings_UpdateDescriptionDownloadFailed", null);
 					}
