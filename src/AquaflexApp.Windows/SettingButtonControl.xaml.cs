@@ -20,10 +20,10 @@ namespace Velsavel.Products.AquaflexApp.Windows
 
             set
             {
-                var oldPath = SettingLabel;
+                var oldLabel = SettingLabel;
                 SetValue(SettingLabelProperty, value);
-                if (oldPath != value)
-                    OnDatabasePathChanged(oldPath, value);
+                if (oldLabel != value)
+                    OnSettingLabelChanged(oldLabel, value);
             }
         }
 
@@ -88,7 +88,7 @@ namespace Velsavel.Products.AquaflexApp.Windows
             InitializeComponent();
         }
 
-        private void OnDatabasePathChanged(string oldPath, string newPath)
+        private void OnSettingLabelChanged(string oldLabel, string newLabel)
         {
         }
 
