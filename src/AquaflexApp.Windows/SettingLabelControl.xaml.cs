@@ -13,7 +13,6 @@ namespace Velsavel.Products.AquaflexApp.Windows
             get { return (string)GetValue(SettingLabelProperty); }
             set
             {
-                var ov = this.SettingLabel;
                 SetValue(SettingLabelProperty, value);
             }
         }
