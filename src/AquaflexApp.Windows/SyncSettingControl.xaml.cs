@@ -23,17 +23,17 @@ namespace Velsavel.Products.AquaflexApp.Windows
             }
         }
 
-        public static readonly DependencyProperty SyncPeriodTypeProperty = DependencyProperty.Register("SyncPeriod", typeof(int), typeof(SyncSettingControl), new FrameworkPropertyMetadata(-1, FrameworkPropertyMetadataOptions.BindsTwoWayByDefault));
+        public static readonly DependencyProperty SyncPeriodProperty = DependencyProperty.Register("SyncPeriod", typeof(int), typeof(SyncSettingControl), new FrameworkPropertyMetadata(-1, FrameworkPropertyMetadataOptions.BindsTwoWayByDefault));
         public int SyncPeriod
         {
             get
             {
-                return (int)GetValue(SyncPeriodTypeProperty);
+                return (int)GetValue(SyncPeriodProperty);
             }
 
             set
             {
-                SetValue(SyncPeriodTypeProperty, value);
+                SetValue(SyncPeriodProperty, value);
             }
         }
 
