@@ -71,27 +71,27 @@ namespace Velsavel.Products.AquaflexApp.Windows
         public Dictionary<string, int> LogIntervals { get { return logIntervals; } }
         public Dictionary<string, SI162SensorMode> SensorModes { get { return sensorModes; } }
 
-        string downloadButtonText;
+        string testButtonText;
         public string TestButtonText
         {
-            get { return downloadButtonText; }
+            get { return testButtonText; }
             set
             {
-                downloadButtonText = value;
+                testButtonText = value;
                 OnPropertyChanged("TestButtonText");
             }
         }
 
-        string downloadDescriptionText;
+        string testDescriptionText;
         bool cancelConnect;
         Task connectTask;
 
         public string TestDescriptionText
         {
-            get { return downloadDescriptionText; }
+            get { return testDescriptionText; }
             set
             {
-                downloadDescriptionText = value;
+                testDescriptionText = value;
                 OnPropertyChanged("TestDescriptionText");
             }
         }
