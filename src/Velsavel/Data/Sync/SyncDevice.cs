@@ -55,12 +55,12 @@ namespace Velsavel.Data.Sync
             return setting;
         }
 
-        public static void SyncDeviceDatabase(IDbManager destdbManager, IDbManager deviceDbManager, SyncSetting settings, DateTime from, DateTime to, CancellationToken cancelToken)
+        public static void SyncDeviceDatabase(IDbManager localDbManager, IDbManager deviceDbManager, SyncSetting settings, DateTime from, DateTime to, CancellationToken cancelToken)
         {
             from = from.ToUniversalTime();
             to = to.ToUniversalTime();
 
-            using (var localConn = destdbManager.OpenConnection())
+            using (var localConn = localDbManager.OpenConnection())
             using (var deviceConn = deviceDbManager.OpenConnection())
             {
                 if (cancelToken.IsCancellationRequested)
@@ -76,7 +76,7 @@ namespace Velsavel.Data.Sync
                 var localVersionNumber = localVersion != null ? localVersion.VersionNumber : 0.0;
                 var deviceVersionNumber = deviceVersion != null ? deviceVersion.VersionNumber : 0.0;
 
-                var SyncPrefs = settings.Preferences;
+                var syncPrefs = settings.Preferences;
 
                 if (deviceVersionNumber > localVersionNumber)
                 {
@@ -95,7 +95,7 @@ namespace Velsavel.Data.Sync
 
                     var deviceProfiles = deviceConn.ListSensorProfiles(deviceVersion);
 
-                    var uidFilter = SyncPrefs != null ? SyncPrefs.UidFilter : null;
+                    var uidFilter = syncPrefs != null ? syncPrefs.UidFilter : null;
                     var uids = uidFilter != null && uidFilter != "*" ? uidFilter.Split(',').ToList() : null;
 
                     var remaining = localProfiles.ToList();
@@ -188,14 +188,14 @@ namespace Velsavel.Data.Sync
                         var lRecords = new List<ISensorData>(localRecords);
                         var dRecords = new List<ISensorData>();
 
-                        foreach (var dd in remoteRecords)
+                        foreach (var remoteRecord in remoteRecords)
                         {
 
-                            var existing = localRecords.FirstOrDefault(q => q.Timestamp == dd.Timestamp);
+                            var existing = localRecords.FirstOrDefault(q => q.Timestamp == remoteRecord.Timestamp);
 
                             if (existing == null)
                             {
-                                dRecords.Add(dd);
+                                dRecords.Add(remoteRecord);
                             }
                             else
                             {
