@@ -129,7 +129,7 @@ namespace Velsavel.Products
             {
                 var interval = TimeSpan.FromMinutes(_logIntervalMinutes);
                 var end = _loggingStopUtc ?? ClockUtc;
-                var count = (long)((end - _loggingStartUtc).Ticks / interval.Ticks);
+                var count = (end - _loggingStartUtc).Ticks / interval.Ticks;
                 var first = Math.Max(1, count - MemoryReadings + 1);
 
                 var readings = new List<AquaflexData>();
