@@ -89,8 +89,8 @@ namespace OxyPlot.Wpf
 
         protected override void OnRender(DrawingContext drawingContext)
         {
-            var size = new Rect(0, 0, ActualWidth, ActualHeight);
-            drawingContext.DrawRectangle(Brushes.Transparent, null, size);
+            var bounds = new Rect(0, 0, ActualWidth, ActualHeight);
+            drawingContext.DrawRectangle(Brushes.Transparent, null, bounds);
             var model = Model;
             if (model == null || (int)ActualWidth < 1 || (int)ActualHeight < 1)
                 return;
@@ -101,7 +101,7 @@ namespace OxyPlot.Wpf
                 picture = RenderToBitmap(model, (int)(ActualWidth * dpi.DpiScaleX), (int)(ActualHeight * dpi.DpiScaleY), dpi.PixelsPerInchX);
                 pictureOutdated = false;
             }
-            drawingContext.DrawImage(picture, size);
+            drawingContext.DrawImage(picture, bounds);
 
             if (zoomRectangle.HasValue)
             {
