@@ -58,7 +58,7 @@ namespace AquaflexApp.Tests
         {
             var profile = new SensorProfile { Uid = uid, Name = name, Created = DateTime.UtcNow, Modified = modified, DataType = typeof(AquaflexData).FullName };
             conn.Save(profile, false);
-            conn.InsertSensorData(profile, readings.Select(r => (ISensorData)new AquaflexData { Timestamp = Ts(r.time), Moisture = r.moisture, Temperature = 10 }).ToList());
+            conn.InsertSensorData(profile, readings.Select(r => new AquaflexData { Timestamp = Ts(r.time), Moisture = r.moisture, Temperature = 10 }).ToList());
             return profile;
         }
 
@@ -130,7 +130,7 @@ namespace AquaflexApp.Tests
         {
             using (var pty = new PseudoTerminal())
             {
-                var uid = "MODBUS2300A8II" + pty.SlavePath;
+                var uid = Modbus2300A8IISyncDevice.SyncType + pty.SlavePath;
                 var prefs = new ModbusPreferences { Buad = 9600, PortName = pty.SlavePath, Address = 1 };
                 prefs.Registers.AddRange(new[]
                 {
@@ -175,7 +175,7 @@ namespace AquaflexApp.Tests
         {
             using (var pty = new PseudoTerminal())
             {
-                var uid = "MODBUS2300A8II" + pty.SlavePath;
+                var uid = Modbus2300A8IISyncDevice.SyncType + pty.SlavePath;
                 var prefs = new ModbusPreferences { Buad = 9600, PortName = pty.SlavePath, Address = 7 };
                 prefs.Registers.Add(new ModbusPreferences.ModbusPreferencesRegister { Uid = "AF1", Number = 1, SensorType = SensorType.AquaflexT });
                 SaveSetting(Modbus2300A8IISyncDevice.SyncType, uid, prefs);
