@@ -56,7 +56,7 @@ namespace Velsavel.Products.AquaflexApp.Windows
 
 			VelsavelApp.Init(WindowsAppSettings.ApplicationFolder, _database);
 
-			AppLogoSource = Loaders.LoadEmbeddedImageFromVelsavelLib("Xamarin.Velsavel.Images.logo.png");
+			AppLogoSource = Loaders.LoadEmbeddedImageFromVelsavelLib(ViewConstants.IconAquaflexLogoResource);
 
 			VelsavelApp.OnAppStart();
 			

@@ -161,7 +161,7 @@ namespace Velsavel.Products.AquaflexApp.Windows.Bluetooth
 
             State = ConnectableDeviceState.Connected;
             _connectWaitHandle.Set();
-            StartHeatbeat();
+            StartHeartbeat();
         }
 
         protected override void Disconnect()

@@ -85,7 +85,7 @@ namespace Velsavel.Products.SI177
         /// <summary>
         /// Keeps the link alive by reading the system characteristic while Connected; when the logger stops answering it is Disconnected.
         /// </summary>
-        protected void StartHeatbeat()
+        protected void StartHeartbeat()
         {
             StopHeartbeat();
             var cancel = new CancellationTokenSource();
